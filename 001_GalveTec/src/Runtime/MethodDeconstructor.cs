@@ -49,9 +49,8 @@ namespace GalveTec.Runtime
             }
             else
             {
-                // For value types the flag is never assigned here, so it keeps whatever value the
-                // caller's block gives it.
-                expressions.Add(methodCall);
+                // A value type can't be null, so the method is always called and the match holds.
+                expressions.Add(Expression.Block(methodCall, Expression.Assign(flagVariable, Expression.Constant(true))));
             }
 
             return (flagVariable, newParameters, expressions);

@@ -47,7 +47,7 @@ namespace GalveTec.ServerClient
 	/// <summary>
 	/// Pairs a parsed message with the payload that came with it.
 	/// </summary>
-	class ParserEventArgs<TMessage> : EventArgs
+	public class ParserEventArgs<TMessage> : EventArgs
 	{
 		public TMessage Message { get; set; }
 		public object Payload { get; set; }
