@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Net;
 using System.Net.WebSockets;
 using GalveTec.Dashboard.Services;
-using GalveTec.Workspace.Logic;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 
