@@ -1,4 +1,3 @@
-using GalveTec.Ide.ApplicationInfrastructure;
 using GalveTec.Ide.Infrastructure;
 using Microsoft.CodeAnalysis;
 using Microsoft.CodeAnalysis.CSharp;
@@ -335,7 +334,8 @@ namespace GalveTec.Ide.Serialization {
                 
                 var parameter = Serialize.Parameter(valueTupleType, "__designation$" + GetUniqueId(), 1);
                 
-                RecursivelyResolveDesignation(declarationExpression.Designation, valueTupleType, parameter, ref simpleAssign);
+                var designationContext = new DesignationContext { simpleAssign = simpleAssign };
+                ConvertDesignationDeclaration(declarationExpression.Designation, valueTupleType, parameter, ref designationContext);
 
                 return parameter;
             }
