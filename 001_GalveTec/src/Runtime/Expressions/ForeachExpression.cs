@@ -41,7 +41,8 @@ namespace GalveTec.Runtime.Expressions
 		/// finally { ((IDisposable)enumerator).Dispose(); } where the enumerator is disposable.
 		/// </summary>
 		public Expression Rewrite() {
-			var enumerator = Parameter(FindMethod(Expression.Type, "GetEnumerator").ReturnType, "__enumerator");
+			var getEnumerator = FindMethod(Expression.Type, "GetEnumerator");
+			var enumerator = Parameter(getEnumerator.ReturnType, "__enumerator");
 			var current = Property(enumerator, FindMember(enumerator.Type, t => t.GetProperty("Current")));
 
 			Expression loop = Loop(
@@ -56,7 +57,7 @@ namespace GalveTec.Runtime.Expressions
 				loop = TryFinally(loop, Call(Convert(enumerator, typeof(IDisposable)), typeof(IDisposable).GetMethod("Dispose")));
 
 			return Block(new[] { enumerator },
-				Assign(enumerator, Call(Expression, FindMethod(Expression.Type, "GetEnumerator"))),
+				Assign(enumerator, Call(Expression, getEnumerator)),
 				loop);
 		}
 
