@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Linq;
 using System.Xml.Linq;
 using Microsoft.CodeAnalysis;
 using LinqExpression = System.Linq.Expressions.Expression;
