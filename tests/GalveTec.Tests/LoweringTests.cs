@@ -81,6 +81,33 @@ namespace GalveTec.Tests
             Assert.Equal(16, RunSum(loop));
         }
 
+        static int NonGenericDisposes;
+
+        static IEnumerable NonGenericItems()
+        {
+            try {
+                yield return 1;
+                yield return 2;
+                yield return 3;
+            } finally {
+                NonGenericDisposes++;
+            }
+        }
+
+        [Fact]
+        public void ForeachDirectlyInsideForeachIsLoweredAndANonGenericEnumeratorDisposed()
+        {
+            var x = Variable(typeof(int), "x");
+            var y = Variable(typeof(int), "y");
+            var outer = new ForeachExpression(x, Constant(NonGenericItems(), typeof(IEnumerable)), Empty());
+            var inner = new ForeachExpression(y, Constant(new[] { 10, 20 }),
+                Block(IfThen(Equal(x, Constant(2)), Break(outer.BreakLabel)), AddAssign(Sum, Add(x, y))));
+
+            // The inner loop is the outer loop's statement, with no block between; x = 2 breaks out early.
+            Assert.Equal(11 + 21, RunSum(outer.Update(outer.Expression, inner)));
+            Assert.Equal(1, NonGenericDisposes);
+        }
+
         class UnknownNode : Expression
         {
             public override ExpressionType NodeType => ExpressionType.Extension;

@@ -13,7 +13,7 @@ namespace GalveTec.Runtime
             if (expression is ForeachExpression foreachExpression)
             {
                 var expr = ExpressionRewriter.Traverse(foreachExpression.Expression, Rewrite);
-                var statement = ExpressionRewriter.Traverse(foreachExpression.Statement, Rewrite);
+                var statement = Rewrite(foreachExpression.Statement);
 
                 return foreachExpression
                     .Update(expr, statement)

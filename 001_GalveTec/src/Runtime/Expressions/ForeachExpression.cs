@@ -38,7 +38,8 @@ namespace GalveTec.Runtime.Expressions
 		/// <summary>
 		/// enumerator = expression.GetEnumerator();
 		/// try { while (enumerator.MoveNext()) { variable = (T)enumerator.Current; statement } }
-		/// finally { ((IDisposable)enumerator).Dispose(); } where the enumerator is disposable.
+		/// finally { ((IDisposable)enumerator).Dispose(); } where the enumerator is, or at run time
+		/// may be, disposable.
 		/// </summary>
 		public Expression Rewrite() {
 			var getEnumerator = FindMethod(Expression.Type, "GetEnumerator");
@@ -53,8 +54,12 @@ namespace GalveTec.Runtime.Expressions
 				BreakLabel,
 				ContinueLabel);
 
+			var dispose = Call(Convert(enumerator, typeof(IDisposable)), typeof(IDisposable).GetMethod("Dispose"));
 			if (typeof(IDisposable).IsAssignableFrom(enumerator.Type))
-				loop = TryFinally(loop, Call(Convert(enumerator, typeof(IDisposable)), typeof(IDisposable).GetMethod("Dispose")));
+				loop = TryFinally(loop, dispose);
+			// A non-generic enumerator may still be disposable, which C# checks at run time.
+			else if (!enumerator.Type.IsSealed)
+				loop = TryFinally(loop, IfThen(TypeIs(enumerator, typeof(IDisposable)), dispose));
 
 			return Block(new[] { enumerator },
 				Assign(enumerator, Call(Expression, getEnumerator)),
