@@ -3,6 +3,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using GalveTec.Ide.Serialization;
 using GalveTec.IdeExample;
 using GalveTec.Shared;
 using GalveTec.VisualStudio.Services;
@@ -13,8 +14,19 @@ var newFile = new Compiled(File.ReadAllText(args[1]), "New");
 
 foreach (var member in newFile.Tree.GetRoot().DescendantNodes().OfType<MemberDeclarationSyntax>().Where(m => m is not BaseTypeDeclarationSyntax and not BaseNamespaceDeclarationSyntax))
 {
-    var result = MemberSerializer.SerializeMember(member, newFile.SemanticModel);
-    Console.WriteLine($"== {member.GetType().Name.Replace("DeclarationSyntax", "")} {member.ToString().Split('\n')[0].Trim()}: {result.GetType().Name}");
+    var header = $"== {member.GetType().Name.Replace("DeclarationSyntax", "")} {member.ToString().Split('\n')[0].Trim()}";
+    SerializationResult result;
+    try
+    {
+        result = MemberSerializer.SerializeMember(member, newFile.SemanticModel);
+    }
+    catch (ETSerializationException e)
+    {
+        // A member the handler table doesn't cover is reported in its place, and the rest go on.
+        Console.WriteLine($"{header}: {e.Message}");
+        continue;
+    }
+    Console.WriteLine($"{header}: {result.GetType().Name}");
     switch (result)
     {
         case SerializationResult.MethodOrConstructor method:
@@ -30,7 +42,8 @@ foreach (var member in newFile.Tree.GetRoot().DescendantNodes().OfType<MemberDec
 }
 
 var document = new DocumentSerializer();
-foreach (var type in newFile.Module.Types.Where(t => t.Name != "<Module>"))
+// Nested types too, such as an async method's state machine or a lambda's closure class.
+foreach (var type in newFile.Module.GetTypes().Where(t => t.Name != "<Module>"))
 {
     var delta = new TypeInfoSerializer(type.FullName, document, type, oldFile.Module.GetType(type.FullName), null);
     Console.WriteLine($"== delta of {type.FullName}\n{delta.Serialize()}");

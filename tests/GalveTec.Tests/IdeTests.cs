@@ -145,6 +145,92 @@ namespace Sample
         }
 
         [Fact]
+        public void ExpressionsTypedByTheirTargetSerialize()
+        {
+            var body = MethodBody(@"
+using System;
+class A {
+    int Twice(int x) => x * 2;
+    void G(out int a) { a = 1; }
+    void M() { int[] a = { 1, 2 }; _ = Twice(1); G(out _); Func<int, int> f = Twice; var g = new Func<int, int>(Twice); }
+}", "M");
+
+            // A bare array initializer takes its element type from the array it is assigned to.
+            Assert.Equal("Int32", body.Descendants("NewArrayInit").Single().Element("Type").Elements("S").Last().Value);
+            // Each discard is its own temporary.
+            var discards = body.Descendants("Parameter").Select(p => p.Element("S").Value).Where(n => n.StartsWith("$__discard$")).ToArray();
+            Assert.Equal(2, discards.Distinct().Count());
+            // A method group converted to a delegate is created as `new Func<int, int>(Twice)` is.
+            var delegates = body.Descendants("NewDelegate").ToArray();
+            Assert.Equal(2, delegates.Length);
+            Assert.True(XNode.DeepEquals(delegates[0], delegates[1]));
+        }
+
+        [Fact]
+        public void TypeParameterEndsAtItsOpenGenericType()
+        {
+            var field = (SerializationResult.Field)SerializeMember(new Compiled("class Box<T> { public T Value; }", "Sample"), "Value");
+
+            var parent = field.FieldType.Element("Type");
+            Assert.Equal("T", field.FieldType.Elements("S").Single().Value);
+            Assert.Equal("Box`1", parent.Elements("S").Last().Value);
+            Assert.Empty(parent.Elements("Type"));
+        }
+
+        [Fact]
+        public void UsingDeclarationsDisposeAfterTheRestOfTheirBlockLatestFirst()
+        {
+            var block = MethodBody(@"
+using System.IO;
+class A { void M() { using var s = new MemoryStream(); using Stream t = null, u = new MemoryStream(); s.WriteByte(1); } }", "M").Element("Block");
+
+            string Name(XElement parameter) => parameter.Element("S").Value;
+            var outer = block.Element("TryFinally");
+            var inner = outer.Element("Block").Element("TryFinally");
+            Assert.Equal("WriteByte", inner.Elements().First().Element("Call").Element("MethodInfo").Nodes().OfType<XText>().Single().Value);
+            Assert.Equal(new[] { "u", "t" }, inner.Elements().Last().Elements("IfThen").Select(d => Name(d.Element("Call").Element("Parameter"))));
+            Assert.Equal("s", Name(outer.Elements().Last().Element("IfThen").Element("NotEqual").Element("Parameter")));
+        }
+
+        [Fact]
+        public void NullableReceiverAndIndexerInitializerKeepTheirOperands()
+        {
+            var body = MethodBody(@"
+using System.Collections.Generic;
+class A { object M(int? n) => n?.ToString() + new Dictionary<string, int> { [""a""] = 1 }.Count; }", "M");
+
+            // `n?.ToString()` tests HasValue and calls ToString on Value.
+            var condition = body.Descendants("Condition").Single();
+            Assert.Equal("HasValue", condition.Element("Property").Elements("S").Last().Value);
+            Assert.Equal("Value", condition.Element("Call").Element("Property").Elements("S").Last().Value);
+            // The indexer entry is assigned with its key on the new dictionary.
+            var entry = body.Descendants("Assign").Select(a => a.Element("Property")).Single(p => p != null);
+            Assert.Equal("Item", entry.Elements("S").Last().Value);
+            Assert.Equal("a", entry.Element("Array").Element("Constant").Element("Value").Element("S").Value);
+        }
+
+        [Fact]
+        public void IdeExampleReportsUnsupportedMembersAndShowsNestedTypes()
+        {
+            var oldPath = Path.GetTempFileName();
+            var newPath = Path.GetTempFileName();
+            File.WriteAllText(oldPath, "class A { int F() => 1; }");
+            File.WriteAllText(newPath, "using System.Threading.Tasks; class A { int S(int x) => x switch { _ => 1 }; int F() => 2; async Task L() => await Task.Yield(); }");
+            var output = new StringWriter();
+            var console = Console.Out;
+            Console.SetOut(output);
+            try {
+                typeof(Compiled).Assembly.EntryPoint.Invoke(null, new object[] { new[] { oldPath, newPath } });
+            } finally {
+                Console.SetOut(console);
+            }
+
+            Assert.Contains("int S(int x) => x switch { _ => 1 };: Unsupported syntax SwitchExpression", output.ToString());
+            Assert.Contains("== Method int F() => 2;: MethodOrConstructor", output.ToString());
+            Assert.Matches(@"== delta of A/<L>d__\d+\s+<TypeInfo Name=""A/&lt;L&gt;d__\d+"" IsAsyncStateMachine=""true""", output.ToString());
+        }
+
+        [Fact]
         public void PropertiesAndFieldsGiveTheirAccessorsAndInitializers()
         {
             var compiled = new Compiled("class A { int _a; int F = 3; int A1 { get { return _a; } set { _a = value; } } int B { get; set; } = 5; int C => _a * 2; }", "Sample");

@@ -18,7 +18,7 @@ namespace GalveTec.Ide.Serialization {
         private XElement ArrayInitializerExpression(InitializerExpressionSyntax initializerExpressionSyntax, ConversionContext conversionContext) {
             // The element type comes from the array type the compiler inferred for the
             // initializer, for example int for `{1, 2}` assigned to int[].
-            var type = conversionContext.SemanticModel.GetTypeInfo(initializerExpressionSyntax).Type;
+            var type = conversionContext.SemanticModel.GetTypeInfo(initializerExpressionSyntax).ConvertedType;
             var arrayElementType = type.GetArrayElementType();
             var xExpressions = initializerExpressionSyntax.Expressions.Select(p => Convert(p, conversionContext));
 
@@ -216,7 +216,6 @@ namespace GalveTec.Ide.Serialization {
             
             ITypeSymbol type;
             XElement disposable;
-            XElement checkExpression;
             
             if (usingStatement.Declaration != null) {
                 var declarations = SerializeVariableDeclarationSyntax(usingStatement.Declaration, out var usingDeclarationTemps, conversionContext).ToArray();
@@ -254,6 +253,25 @@ namespace GalveTec.Ide.Serialization {
             
             var statement = Convert(usingStatement.Statement, conversionContext);
             
+            var callDispose = DisposeCall(type, disposable);
+
+            // Dispose runs in a finally block, so it still runs when the body throws, as the
+            // language requires for `using`.
+            var block = Expr.TryFinally(statement, callDispose);
+            
+            // Order matters here: the declaration runs first, then the copy into the disposable
+            // temporary, then the guarded body. The finally block disposes the copied value, so
+            // reassigning the declared variable inside the body does not change what gets
+            // disposed.
+            return Expr.Block(variables, usingDeclaration, usingAssign, block);
+        }
+        
+        /// <summary>
+        /// The Dispose call of a `using`, guarded as the language requires; `using` statements and
+        /// using declarations share it.
+        /// </summary>
+        private XElement DisposeCall(ITypeSymbol type, XElement disposable) {
+            XElement checkExpression;
             var isReferenceType = !type.IsValueType;
             var isNullableValueType = type.IsNullable();
 
@@ -285,16 +303,8 @@ namespace GalveTec.Ide.Serialization {
             if (isReferenceType || isNullableValueType) {
                 callDispose = Expr.IfThen(checkExpression, callDispose);
             }
-            
-            // Dispose runs in a finally block, so it still runs when the body throws, as the
-            // language requires for `using`.
-            var block = Expr.TryFinally(statement, callDispose);
-            
-            // Order matters here: the declaration runs first, then the copy into the disposable
-            // temporary, then the guarded body. The finally block disposes the copied value, so
-            // reassigning the declared variable inside the body does not change what gets
-            // disposed.
-            return Expr.Block(variables, usingDeclaration, usingAssign, block);
+
+            return callDispose;
         }
         
         private XElement DeclarationExpression(DeclarationExpressionSyntax declarationExpression, ConversionContext conversionContext) {

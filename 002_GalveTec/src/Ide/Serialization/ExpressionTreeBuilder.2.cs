@@ -117,6 +117,9 @@ namespace GalveTec.Ide.Serialization
                     }
 
                     return Expr.ListInit(newExp, [Serialize.Array(elementInits, typeof(System.Linq.Expressions.ElementInit))]); 
+                } else if (initializerExpressions.Any(e => e is AssignmentExpressionSyntax { Left: ImplicitElementAccessSyntax })) {
+                    // An indexer entry such as ["a"] = 1 can't be a member binding.
+                    return IndexerInitializer(newExp, naturalType, initializer, conversionContext);
                 } else {
                     var elementInits = SerializeInitializerExpression(initializer, conversionContext);
                     return new XElement("MemberInit", newExp, Serialize.Array(elementInits, Serialize.Type(typeof(System.Linq.Expressions.MemberBinding))));

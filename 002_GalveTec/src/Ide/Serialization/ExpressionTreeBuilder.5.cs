@@ -220,6 +220,25 @@ namespace GalveTec.Ide.Serialization
                 GetRightOperandForAssignExpression(assignment.Left, assignment.Right, conversionContext))).ToArray();
 
         /// <summary>
+        /// `new D { ["a"] = 1, X = 2 }`, as C# does it: the object is created into a temporary, each
+        /// entry is assigned on it in order, an indexer entry with its key, and the temporary is the
+        /// result.
+        /// </summary>
+        private XElement IndexerInitializer(XElement newExpression, ITypeSymbol type, InitializerExpressionSyntax initializer, ConversionContext conversionContext)
+        {
+            var instance = Serialize.Parameter(type, GetUniqueName("initialized"));
+            var assignments = initializer.Expressions.OfType<AssignmentExpressionSyntax>().Select(assignment =>
+            {
+                var member = conversionContext.SemanticModel.GetSymbolInfo(assignment.Left).Symbol;
+                var target = assignment.Left is ImplicitElementAccessSyntax index
+                    ? Expr.Property(instance, Serialize.Type(type), member.MetadataName, index.ArgumentList.Arguments.Select(a => Convert(a, conversionContext)))
+                    : Expr.MakeMemberAccess(instance, MemberInfo(member, out _, conversionContext));
+                return Expr.Assign(target, GetRightOperandForAssignExpression(assignment.Left, assignment.Right, conversionContext));
+            });
+            return Expr.Block(new[] { instance }, new[] { Expr.Assign(instance, newExpression) }.Concat(assignments).Append(instance).ToArray());
+        }
+
+        /// <summary>
         /// The sizes written in one rank specifier, `[3, 4]`; an omitted size, as in `new int[3][]`,
         /// gives none.
         /// </summary>

@@ -1,9 +1,12 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Xml.Linq;
+using GalveTec.Ide.Infrastructure;
 using Microsoft.CodeAnalysis;
 using Microsoft.CodeAnalysis.CSharp;
 using Microsoft.CodeAnalysis.CSharp.Syntax;
+using Microsoft.CodeAnalysis.Operations;
 
 namespace GalveTec.Ide.Serialization
 {
@@ -23,9 +26,32 @@ namespace GalveTec.Ide.Serialization
                 .Select(l => Serialize.Parameter(l.Type, l.Name));
             var localFunctions = block.Statements.OfType<LocalFunctionStatementSyntax>()
                 .Select(f => LocalFunctionVariable((IMethodSymbol)semanticModel.GetDeclaredSymbol(f)));
-            var statements = block.Statements.OrderBy(s => s is LocalFunctionStatementSyntax ? 0 : 1).Select(s => Convert(s, conversionContext));
+            var statements = Statements(block.Statements.OrderBy(s => s is LocalFunctionStatementSyntax ? 0 : 1).ToList(), conversionContext);
 
-            return Expr.Block(locals.Concat(localFunctions).ToArray(), statements.ToArray());
+            return Expr.Block(locals.Concat(localFunctions).ToArray(), statements);
+        }
+
+        /// <summary>
+        /// The statements after a using declaration, `using var s = ...;`, run in a try whose
+        /// finally disposes its variables, latest first.
+        /// </summary>
+        XElement[] Statements(IReadOnlyList<StatementSyntax> statements, ConversionContext conversionContext)
+        {
+            var converted = new List<XElement>();
+            for (var i = 0; i < statements.Count; i++)
+            {
+                converted.Add(Convert(statements[i], conversionContext));
+                if (statements[i] is LocalDeclarationStatementSyntax { UsingKeyword.RawKind: not 0 } usingDeclaration)
+                {
+                    var dispose = usingDeclaration.Declaration.Variables.Reverse()
+                        .Select(v => (ILocalSymbol)conversionContext.SemanticModel.GetDeclaredSymbol(v))
+                        .Select(local => DisposeCall(local.Type, Serialize.Parameter(local.Type, local.Name)));
+                    var rest = Statements(statements.Skip(i + 1).ToList(), conversionContext);
+                    converted.Add(Expr.TryFinally(Expr.Block(rest.DefaultIfEmpty(Expr.Empty()).ToArray()), Expr.Block(dispose.ToArray())));
+                    break;
+                }
+            }
+            return converted.ToArray();
         }
 
         XElement IdentifierName(IdentifierNameSyntax identifierName, ConversionContext conversionContext)
@@ -39,8 +65,15 @@ namespace GalveTec.Ide.Serialization
                     return Serialize.Parameter(parameter);
                 case IMethodSymbol { MethodKind: MethodKind.LocalFunction } localFunction:
                     return LocalFunctionVariable(localFunction);
+                // A method group converted to a delegate, `Func<int, int> f = Twice`, comes out as
+                // `new Func<int, int>(Twice)` does.
+                case IMethodSymbol methodGroup when conversionContext.SemanticModel.GetOperation(identifierName)?.Parent is IDelegateCreationOperation { IsImplicit: true } creation:
+                    return Serialize.NewDelegate(creation.Type, Serialize.MethodInfo(methodGroup));
                 case IMethodSymbol methodGroup:
                     return Serialize.MethodInfo(methodGroup);
+                // Each discard, `_ = F()` or `F(out _)`, gets a fresh temporary.
+                case IDiscardSymbol discard:
+                    return Serialize.Parameter(discard.Type, GetUniqueName("discard"));
                 case ITypeSymbol type:
                     return Serialize.Type(type);
                 case IFieldSymbol or IPropertySymbol or IEventSymbol:
@@ -135,9 +168,12 @@ namespace GalveTec.Ide.Serialization
         XElement ConditionalAccessExpression(ConditionalAccessExpressionSyntax conditionalAccess, ConversionContext conversionContext)
         {
             var semanticModel = conversionContext.SemanticModel;
-            var receiver = Serialize.Parameter(semanticModel.GetTypeInfo(conditionalAccess.Expression).Type, GetUniqueName("conditionalReceiver"));
-            var whenNotNull = Convert(conditionalAccess.WhenNotNull, conversionContext.WithConditionalReceiver(receiver));
-            var notNull = Expr.NotEqual(receiver, Expr.Constant(Serialize.Null()));
+            var receiverType = semanticModel.GetTypeInfo(conditionalAccess.Expression).Type;
+            var receiver = Serialize.Parameter(receiverType, GetUniqueName("conditionalReceiver"));
+            // A nullable value type is tested on HasValue and its member is reached on Value.
+            var isNullable = receiverType.IsNullable();
+            var whenNotNull = Convert(conditionalAccess.WhenNotNull, conversionContext.WithConditionalReceiver(isNullable ? Expr.Property(receiver, receiverType, "Value") : receiver));
+            var notNull = isNullable ? Expr.Property(receiver, receiverType, "HasValue") : Expr.NotEqual(receiver, Expr.Constant(Serialize.Null()));
             var type = semanticModel.GetTypeInfo(conditionalAccess).Type;
 
             var access = type.SpecialType == SpecialType.System_Void

@@ -24,9 +24,13 @@ namespace GalveTec.Ide.Serialization
       }
     }
 
+    /// <summary>
+    /// A generic type's own definition, such as the parent of its type parameter T, is written
+    /// open (Box`1), so writing T ends there.
+    /// </summary>
     private static IReadOnlyList<XElement> GetTypeArguments(ITypeSymbol ts)
     {
-      return ts is INamedTypeSymbol named ? named.TypeArguments.Select(Type).ToArray() : new XElement[0];
+      return ts is INamedTypeSymbol { IsDefinition: false } named ? named.TypeArguments.Select(Type).ToArray() : new XElement[0];
     }
   }
 }
