@@ -135,9 +135,10 @@ namespace GalveTec.Tests
             var asyncReturn = (AsyncReturnExpression)ExpressionRewriter.Traverse(new AsyncReturnExpression(Label(), a, typeof(int)), swap);
             Assert.Same(b, asyncReturn.Expression);
 
-            // The awaited operand is left as it is.
+            // The awaited operand is rewritten; its debug form is left as it is.
             var await = (AwaitExpression)ExpressionRewriter.Traverse(new AwaitExpression(a, a, typeof(int)), swap);
-            Assert.Same(a, await.Expression);
+            Assert.Same(b, await.Expression);
+            Assert.Same(a, await.DebugExpression);
 
             Assert.Same(b, ((BinaryExpression)ExpressionRewriter.Traverse(Add(a, a), swap)).Right);
             Assert.Throws<NotSupportedException>(() => ExpressionRewriter.Traverse(new UnknownNode(), swap));

@@ -49,9 +49,12 @@ namespace GalveTec.Tests
             var s = Variable(typeof(string), "s");
             Assert.Equal("abc", Match("abc", typeof(object), new DeclarationPattern(s), s));
             Assert.Equal("no", Match(5, typeof(object), new DeclarationPattern(s), s));
+            Assert.Equal("abc", Match("abc", typeof(string), new DeclarationPattern(s), s));
+            Assert.Equal("no", Match(null, typeof(string), new DeclarationPattern(s), s));
 
             var v = Variable(typeof(object), "v");
             Assert.Equal("5", Match(5, typeof(object), new VarPattern(v), v));
+            Assert.Equal("", Match(null, typeof(object), new VarPattern(v), v));
 
             Assert.Equal("", Match("abc", typeof(object), new DiscardPattern(typeof(string))));
             Assert.Equal("no", Match(5, typeof(object), new DiscardPattern(typeof(string))));

@@ -162,9 +162,9 @@ namespace GalveTec.Runtime
                 return unary.Update(
                     rewrite(unary.Operand, state));
 
-            // The awaited operand is not passed to rewrite, so nothing inside an await is visited.
+            // Only the awaited operand is rewritten; the debug form shown to the developer stays.
             if (expr is AwaitExpression awaitExpr)
-                return awaitExpr.Update(awaitExpr.Expression, awaitExpr.DebugExpression);
+                return awaitExpr.Update(rewrite(awaitExpr.Expression, state), awaitExpr.DebugExpression);
 
             if (expr is NewExpression newExpression)
                 return newExpression.Update(

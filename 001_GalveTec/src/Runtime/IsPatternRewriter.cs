@@ -121,10 +121,13 @@ namespace GalveTec.Runtime
             }
             else
             {
-                // The types match, so the value is assigned directly and the test is the constant
-                // true.
+                // The types match, so the value is assigned directly. A declaration pattern still
+                // fails on null; var and discard patterns always hold.
                 var assignment = Expression.Assign(parameter, ipe.Expression);
                 NewStatements.Add(assignment);
+
+                if (ipe.Pattern is DeclarationPattern && !parameter.Type.IsValueType)
+                    return Expression.NotEqual(parameter, Expression.Constant(null));
 
                 return Expression.Constant(true);
             }
