@@ -169,12 +169,53 @@ class A {
         [Fact]
         public void TypeParameterEndsAtItsOpenGenericType()
         {
-            var field = (SerializationResult.Field)SerializeMember(new Compiled("class Box<T> { public T Value; }", "Sample"), "Value");
+            var compiled = new Compiled("class Box<T> { public T Value; }", "Sample");
+            var field = (SerializationResult.Field)SerializeMember(compiled, "Value");
 
             var parent = field.FieldType.Element("Type");
             Assert.Equal("T", field.FieldType.Elements("S").Single().Value);
             Assert.Equal("Box`1", parent.Elements("S").Last().Value);
             Assert.Empty(parent.Elements("Type"));
+
+            // A constructed runtime type is written as its Roslyn symbol is.
+            var compilation = compiled.SemanticModel.Compilation;
+            var listOfInt = compilation.GetTypeByMetadataName("System.Collections.Generic.List`1").Construct(compilation.GetSpecialType(SpecialType.System_Int32));
+            Assert.True(XNode.DeepEquals(Serialize.Type(listOfInt), Serialize.Type(typeof(System.Collections.Generic.List<int>))));
+        }
+
+        [Fact]
+        public void LockAndUsingDeclareTheirTemporariesAndFindDispose()
+        {
+            var body = MethodBody(@"
+using System;
+using System.Collections.Generic;
+class Handle : IDisposable { void IDisposable.Dispose() { } }
+class A { object _gate; int _n; void M(IEnumerator<int> e) { lock (_gate) { _n++; } using (e) { } using (var h = new Handle()) { } } }", "M");
+
+            // The lock's temporaries are the block's variables, and Monitor gets its arguments as an array.
+            var lockBlock = body.Descendants("Block").Single(b => b.Element("TryFinally")?.Descendants("MethodInfo").Any(m => m.Value.Contains("Monitor")) == true);
+            var declared = lockBlock.Element("Array").Elements("Parameter").Select(p => p.Element("S").Value);
+            Assert.Equal(new[] { "__lockObj$", "__lockWasTaken$" }, declared.Select(n => n.Substring(0, n.IndexOf('$') + 1)));
+            Assert.All(lockBlock.Descendants("Call"), call => Assert.Equal("Array", call.Elements().Last().Name));
+
+            // An interface deriving IDisposable and an explicit implementation are disposed through IDisposable.
+            var disposed = body.Descendants("MethodInfo").Where(m => m.Nodes().OfType<XText>().Single().Value == "Dispose").Select(m => m.Element("Type").Elements("S").Last().Value);
+            Assert.Equal(new[] { "IDisposable", "IDisposable" }, disposed);
+        }
+
+        [Fact]
+        public void InterpolatedStringAndStructInitializerMeanWhatTheSourceMeans()
+        {
+            var body = MethodBody(@"
+struct Money { public int Cents; }
+class A { object M(double p, int n) => $""a\tb {{{p:F2}}} [{n,5}]\n"" + new Money { Cents = 5 }.Cents; }", "M");
+
+            // The format string gives what the interpolated string gives.
+            var format = body.Descendants("Constant").Select(c => c.Element("Value")).First(v => v?.Element("S")?.Value.StartsWith("a") == true).Element("S").Value;
+            Assert.Equal($"a\tb {{{3.14159:F2}}} [{7,5}]\n", string.Format(format, 3.14159, 7));
+            // A struct with no argument list is created without naming its implicit constructor.
+            var created = body.Descendants("MemberInit").Single().Element("New");
+            Assert.Empty(created.Elements("ConstructorInfo"));
         }
 
         [Fact]

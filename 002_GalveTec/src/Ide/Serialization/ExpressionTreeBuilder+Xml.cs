@@ -292,7 +292,9 @@ namespace GalveTec.Ide.Serialization {
             
             // Base types come before the type itself, so an inherited parameterless Dispose is
             // found first. Only zero-parameter overloads qualify, which excludes Dispose(bool).
-            var disposeMethod = type.GetBaseTypes().Concat(new[]{type}).SelectMany(ts => ts.GetMembers("Dispose").OfType<IMethodSymbol>()).FirstOrDefault(m => m.Parameters.Length == 0);
+            // The interfaces come last, so an interface deriving IDisposable or an explicit
+            // implementation is disposed through IDisposable.Dispose.
+            var disposeMethod = type.GetBaseTypes().Concat(new[]{type}).Concat(type.AllInterfaces).SelectMany(ts => ts.GetMembers("Dispose").OfType<IMethodSymbol>()).FirstOrDefault(m => m.Parameters.Length == 0);
             if (disposeMethod == null)
                 throw new InvalidOperationException($"Couldn't find a Dispose method on {type}");
             
@@ -407,16 +409,17 @@ namespace GalveTec.Ide.Serialization {
             // only a lock that is held. If an exception is thrown before or inside Enter, Exit is
             // skipped rather than called on an unowned monitor.
             return Expr.Block(
+                new[] { lockObj, lockWasTaken },
                 Expr.Assign(lockObj, Convert(lockExpression, conversionContext)),
                 Expr.Assign(lockWasTaken, Expr.Constant(false)),
                 Expr.TryFinally(
                     Expr.Block(
-                        Expr.Call(Serialize.Null(), monitorEnter, lockObj, lockWasTaken),
+                        Expr.Call(Serialize.Null(), monitorEnter, Serialize.Array(new[] { lockObj, lockWasTaken }, typeof(object))),
                         Convert(bodyStatement, conversionContext)
                     ), 
                     Expr.IfThen(
                         Expr.Equal(lockWasTaken, Expr.Constant(true)), 
-                        Expr.Call(Serialize.Null(), monitorExit, lockObj)
+                        Expr.Call(Serialize.Null(), monitorExit, Serialize.Array(lockObj, typeof(object)))
                     )
                 )
             );

@@ -69,11 +69,9 @@ namespace GalveTec.Ide.Serialization
                 return ObjectCreationExpression_Delegate(objectCreationExpressionSyntax, conversionContext);
             
             XElement newExp;
-            // A value type created with an empty argument list, such as new Point(), is emitted as
-            // a parameterless New that carries only the type. Without a written argument list,
-            // ArgumentList is null, the comparison with 0 is false, and the constructor path is
-            // taken instead.
-            if (objectCreationExpressionSyntax.ArgumentList?.Arguments.Count == 0 && naturalType.IsValueType) {
+            // A value type created with an empty or no argument list, such as new Point() or
+            // new Point { X = 1 }, is emitted as a parameterless New that carries only the type.
+            if ((objectCreationExpressionSyntax.ArgumentList?.Arguments.Count ?? 0) == 0 && naturalType.IsValueType) {
                 newExp = new XElement("New", Serialize.Type(naturalType));
             } else {
                 var operation = conversionContext.SemanticModel.GetOperation(objectCreationExpressionSyntax);

@@ -48,9 +48,9 @@ namespace GalveTec.Ide.Serialization
 
         XElement SwitchStatement(SwitchStatementSyntax switchStatement, ConversionContext conversionContext)
         {
-            // Every switch shares this fixed break label name, unlike loops, which get numbered
-            // labels.
-            var breakLabel = Expr.Label("__switchBreak");
+            // Each switch gets its own numbered break label, as loops do, so a nested switch
+            // breaks out of itself.
+            var breakLabel = Expr.Label(GetUniqueName("switchBreak"));
             var switchExpression = Convert(switchStatement.Expression, conversionContext);
             var newContext = conversionContext.WithBreakLabel(breakLabel);
 
@@ -245,16 +245,18 @@ namespace GalveTec.Ide.Serialization
             {
                 if (content is InterpolatedStringTextSyntax text)
                 {
-                    // Literal text is appended as written in source; braces that occur in it are
-                    // carried into the composite format string as they stand.
-                    formatstring += text.TextToken.Text;
+                    // Literal text is appended as its value, so an escape such as \n becomes the
+                    // character; braces stay doubled, as the composite format string wants them.
+                    formatstring += text.TextToken.ValueText;
                 }
                 else if (content is InterpolationSyntax interpolation)
                 {
                     // Each interpolation becomes a positional placeholder whose index is its
-                    // position in the argument list, so "a{x}b{y}" yields "a{0}b{1}" with x and y
-                    // boxed to object in that order.
-                    formatstring += "{" + expressions.Count + "}";
+                    // position in the argument list, so "a{x,5}b{y:F2}" yields "a{0,5}b{1:F2}" with
+                    // x and y boxed to object in that order.
+                    var alignment = interpolation.AlignmentClause != null ? "," + conversionContext.SemanticModel.GetConstantValue(interpolation.AlignmentClause.Value).Value : "";
+                    var format = interpolation.FormatClause != null ? ":" + interpolation.FormatClause.FormatStringToken.ValueText : "";
+                    formatstring += "{" + expressions.Count + alignment + format + "}";
                     expressions.Add(Expr.Convert(Convert(interpolation.Expression, conversionContext), Serialize.Type(typeof(object))));
                 }
             }

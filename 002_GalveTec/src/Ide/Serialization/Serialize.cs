@@ -33,14 +33,11 @@ namespace GalveTec.Ide.Serialization
 
     public static XElement Type(Type type)
     {
-      // The arity suffix comes from the runtime type arguments. For List<int> that gives "List`1"
+      // The reflection name already carries the arity suffix. For List<int> that gives "List`1"
       // with one nested Type element for int.
       var typeArgs = type.GenericTypeArguments.Select(Type).ToArray();
-      var arityString = typeArgs.Length > 0
-        ? "`" + typeArgs.Length
-        : String.Empty;
 
-      return GetTypeElement(GetTypeParent(type), type.Name + arityString, type.Assembly.FullName, typeArgs);
+      return GetTypeElement(GetTypeParent(type), type.Name, type.Assembly.FullName, typeArgs);
     }
 
     public static XElement Type(Type type, params ITypeSymbol[] typeArgs)
